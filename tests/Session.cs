@@ -1,0 +1,45 @@
+using System;
+using System.IO;
+using System.Linq;
+using System.Text.RegularExpressions;
+using BepInEx;
+using Xunit;
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+/// <summary>
+/// A game run through the host program, with its own save and config folders; the engine's
+/// state is global, so tests run one at a time.
+/// </summary>
+sealed class Session : IDisposable
+{
+    public readonly string Folder = Path.Combine(Path.GetTempPath(), "livemap-" + Guid.NewGuid().ToString("N"));
+    readonly StringWriter output = new StringWriter();
+    Host host;
+    public Session() { Start(); }
+    public string Saves { get { return Path.Combine(Folder, "saves"); } }
+    public string ConfigFile { get { return Path.Combine(Folder, "config", "brabeza.silksong.livemap.cfg"); } }
+    /// <summary>Starts the game and the plug-in afresh, keeping the folders.</summary>
+    public void Start()
+    {
+        if (host != null) host.Run("quit");
+        Paths.ConfigPath = Path.Combine(Folder, "config");
+        host = new Host(Saves, output);
+    }
+    public void Run(params string[] commands) { foreach (string command in commands) host.Run(command); }
+    public string Show()
+    {
+        output.GetStringBuilder().Clear();
+        host.Run("show");
+        return output.ToString();
+    }
+    /// <summary>The screen rectangle (x, y, width, height) of the first node of that name that show printed, or null.</summary>
+    public static int[] Place(string shown, string node)
+    {
+        Match match = Regex.Match(shown, "^ *" + Regex.Escape(node) + @" \((-?\d+), (-?\d+), (\d+) x (\d+)\)", RegexOptions.Multiline);
+        return match.Success ? match.Groups.Cast<Group>().Skip(1).Select(group => int.Parse(group.Value)).ToArray() : null;
+    }
+    public void Dispose()
+    {
+        host.Run("quit");
+        Directory.Delete(Folder, true);
+    }
+}
