@@ -15,6 +15,13 @@ sealed class Session : IDisposable
     readonly StringWriter output = new StringWriter();
     Host host;
     public Session() { Start(); }
+    /// <summary>In slot 1, in room Room_A (its map rectangle from (0, 0), 4 x 3), the hero at (20, 15).</summary>
+    public static Session Playing()
+    {
+        Session game = new Session();
+        game.Run("load 1", "room Room_A 0 0 4 3", "hero 20 15", "wait 0.5");
+        return game;
+    }
     public string Saves { get { return Path.Combine(Folder, "saves"); } }
     public string ConfigFile { get { return Path.Combine(Folder, "config", "brabeza.silksong.livemap.cfg"); } }
     /// <summary>Starts the game and the plug-in afresh, keeping the folders.</summary>
