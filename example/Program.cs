@@ -61,7 +61,7 @@ public sealed class Host
             case "up": EngineLoop.Button(false); break;
             case "pickup":
                 foreach (PersistentBoolItem item in Object.FindObjectsByType<PersistentBoolItem>(FindObjectsInactive.Include, FindObjectsSortMode.None))
-                    if (item.GetId() == words[1]) item.Value = true;
+                    if (item.GetId() == string.Join(" ", words.Skip(1))) item.Value = true;
                 break;
             case "newgame": game.profileID = int.Parse(words[1]); game.StartNewGame(); break;
             case "menu": game.ReturnToMenu(); break;

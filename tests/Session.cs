@@ -32,6 +32,7 @@ sealed class Session : IDisposable
         host = new Host(Saves, output);
     }
     public void Run(params string[] commands) { foreach (string command in commands) host.Run(command); }
+    public void Click(int x, int y) { Run("mouse " + x + " " + y, "down", "up"); }
     public string Show()
     {
         output.GetStringBuilder().Clear();
