@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using System.Text.RegularExpressions;
 using BepInEx;
 using Xunit;
@@ -11,10 +12,18 @@ using Xunit;
 /// </summary>
 sealed class Session : IDisposable
 {
-    public readonly string Folder = Path.Combine(Path.GetTempPath(), "livemap-" + Guid.NewGuid().ToString("N"));
+    public static readonly string Guid = typeof(Brabeza.Silksong.LiveMap).GetCustomAttribute<BepInPlugin>().GUID;
+    public readonly string Folder = Path.Combine(Path.GetTempPath(), "livemap-" + System.Guid.NewGuid().ToString("N"));
     readonly StringWriter output = new StringWriter();
+    readonly TextWriter console = Console.Out;
+    /// <summary>What the plug-in logged to the console.</summary>
+    public readonly StringWriter Log = new StringWriter();
     Host host;
-    public Session() { Start(); }
+    public Session()
+    {
+        Console.SetOut(Log);
+        Start();
+    }
     /// <summary>In slot 1, in room Room_A (its map rectangle from (0, 0), 4 x 3), the hero at (20, 15).</summary>
     public static Session Playing()
     {
@@ -23,7 +32,8 @@ sealed class Session : IDisposable
         return game;
     }
     public string Saves { get { return Path.Combine(Folder, "saves"); } }
-    public string ConfigFile { get { return Path.Combine(Folder, "config", "brabeza.silksong.livemap.cfg"); } }
+    public string TrailFile { get { return Path.Combine(Saves, "BrabezaLiveMap", "slot-1.trail"); } }
+    public string ConfigFile { get { return Path.Combine(Folder, "config", Guid + ".cfg"); } }
     /// <summary>Starts the game and the plug-in afresh, keeping the folders.</summary>
     public void Start()
     {
@@ -45,9 +55,16 @@ sealed class Session : IDisposable
         Match match = Regex.Match(shown, "^ *" + Regex.Escape(node) + @" \((-?\d+), (-?\d+), (\d+) x (\d+)\)", RegexOptions.Multiline);
         return match.Success ? match.Groups.Cast<Group>().Skip(1).Select(group => int.Parse(group.Value)).ToArray() : null;
     }
+    /// <summary>How many trail tiles show under that trail layer.</summary>
+    public static int Tiles(string shown, string layer)
+    {
+        Match match = Regex.Match(shown, "^( *)" + Regex.Escape(layer) + @" \(.*\n((\1 +路径 .*\n)*)", RegexOptions.Multiline);
+        return match.Groups[3].Captures.Count;
+    }
     public void Dispose()
     {
         host.Run("quit");
+        Console.SetOut(console);
         Directory.Delete(Folder, true);
     }
 }

@@ -1,4 +1,3 @@
-using System;
 using System.IO;
 using Brabeza.Silksong;
 using HarmonyLib;
@@ -15,7 +14,7 @@ public class StartUpTests
             Assert.Single(Object.FindObjectsByType<Canvas>(FindObjectsInactive.Include, FindObjectsSortMode.None));
             Assert.True(Object.FindObjectsByType<LiveMap>(FindObjectsInactive.Include, FindObjectsSortMode.None)[0].enabled);
             Patches patches = Harmony.GetPatchInfo(typeof(GameManager).GetMethod("StartNewGame"));
-            Assert.Contains(patches.Prefixes, patch => patch.owner == "brabeza.silksong.livemap.history");
+            Assert.Contains(patches.Prefixes, patch => patch.owner == Session.Guid + ".history");
         }
     }
     [Fact]
@@ -23,25 +22,20 @@ public class StartUpTests
     {
         string world = Path.Combine(Path.GetDirectoryName(typeof(LiveMap).Assembly.Location), "world.png");
         byte[] original = File.ReadAllBytes(world);
-        TextWriter console = Console.Out;
-        StringWriter log = new StringWriter();
         try
         {
             byte[] smaller = (byte[])original.Clone();
             smaller[19] = 0;
             File.WriteAllBytes(world, smaller);
-            Console.SetOut(log);
-            using (new Session())
+            using (Session game = new Session())
             {
-                Assert.Contains("[Error:", log.ToString());
-                Assert.Contains("Expected 4046 x 2893 map atlas", log.ToString());
+                Assert.Matches(@"\[Error:[^]]+\] System.IO.InvalidDataException: Expected 4046 x 2893 map atlas", game.Log.ToString());
                 Assert.False(Object.FindObjectsByType<LiveMap>(FindObjectsInactive.Include, FindObjectsSortMode.None)[0].enabled);
                 Assert.Empty(Object.FindObjectsByType<Canvas>(FindObjectsInactive.Include, FindObjectsSortMode.None));
             }
         }
         finally
         {
-            Console.SetOut(console);
             File.WriteAllBytes(world, original);
         }
     }
