@@ -16,6 +16,7 @@ public sealed class Host
     readonly GameManager game;
     readonly HeroController hero;
     readonly LiveMap plugin;
+    readonly JToken markers;
     public Host(string saves, TextWriter output)
     {
         this.saves = saves; this.output = output;
@@ -35,6 +36,7 @@ public sealed class Host
         GameObject loader = new GameObject("BepInEx_Manager");
         Object.DontDestroyOnLoad(loader);
         plugin = loader.AddComponent<LiveMap>();
+        markers = JObject.Parse(File.ReadAllText(Path.Combine(Path.GetDirectoryName(plugin.Info.Location), "markers.json")))["markers"];
     }
     /// <summary>Runs one command; false once the game has quit.</summary>
     public bool Run(string line)
@@ -60,8 +62,9 @@ public sealed class Host
             case "down": EngineLoop.Button(true); break;
             case "up": EngineLoop.Button(false); break;
             case "pickup":
+                string id = string.Join(" ", words.Skip(1));
                 foreach (PersistentBoolItem item in Object.FindObjectsByType<PersistentBoolItem>(FindObjectsInactive.Include, FindObjectsSortMode.None))
-                    if (item.GetId() == string.Join(" ", words.Skip(1))) item.Value = true;
+                    if (item.GetId() == id) item.Value = true;
                 break;
             case "newgame": game.profileID = int.Parse(words[1]); game.StartNewGame(); break;
             case "menu": game.ReturnToMenu(); break;
@@ -78,8 +81,7 @@ public sealed class Host
     /// <summary>The room holds, not yet taken, the pickups that the markers name in it.</summary>
     void PlaceItems(string room)
     {
-        string markers = Path.Combine(Path.GetDirectoryName(typeof(LiveMap).Assembly.Location), "markers.json");
-        foreach (JToken marker in JObject.Parse(File.ReadAllText(markers))["markers"])
+        foreach (JToken marker in markers)
             if ((string)marker["scene"] == room && marker["id"] != null)
                 new GameObject((string)marker["id"]).AddComponent<PersistentBoolItem>().Id = (string)marker["id"];
     }

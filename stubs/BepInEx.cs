@@ -177,10 +177,12 @@ namespace BepInEx.Configuration
     {
         readonly KeyCode[] keys;
         public KeyboardShortcut(KeyCode mainKey, params KeyCode[] modifiers) { keys = new[] { mainKey }.Concat(modifiers).ToArray(); }
-        public KeyCode MainKey { get { return keys == null ? KeyCode.None : keys[0]; } }
-        public IEnumerable<KeyCode> Modifiers { get { return (keys ?? new KeyCode[1]).Skip(1); } }
+        /// <summary>The main key first; a default shortcut has KeyCode.None alone.</summary>
+        KeyCode[] Keys { get { return keys ?? new[] { KeyCode.None }; } }
+        public KeyCode MainKey { get { return Keys[0]; } }
+        public IEnumerable<KeyCode> Modifiers { get { return Keys.Skip(1); } }
         /// <summary>"Main + Modifier + ...", as the config file holds it.</summary>
-        public string Serialize() { return string.Join(" + ", (keys ?? new KeyCode[1]).Select(key => key.ToString())); }
+        public string Serialize() { return string.Join(" + ", Keys.Select(key => key.ToString())); }
         public static KeyboardShortcut Deserialize(string text)
         {
             try
@@ -190,7 +192,7 @@ namespace BepInEx.Configuration
             }
             catch (ArgumentException) { return new KeyboardShortcut(KeyCode.None); }
         }
-        public bool Equals(KeyboardShortcut other) { return (keys ?? new KeyCode[1]).SequenceEqual(other.keys ?? new KeyCode[1]); }
+        public bool Equals(KeyboardShortcut other) { return Keys.SequenceEqual(other.Keys); }
         public override bool Equals(object other) { return other is KeyboardShortcut && Equals((KeyboardShortcut)other); }
         public override int GetHashCode() { return Serialize().GetHashCode(); }
     }

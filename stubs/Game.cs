@@ -63,9 +63,7 @@ public class GameMap : MonoBehaviour
     /// <summary>Adds a room, or moves it where it is there already; position is its map rectangle's lower-left corner.</summary>
     public void SetRoom(string name, Vector2 position, Vector2 size)
     {
-        GameMapScene room = null;
-        for (int i = 0; i < transform.childCount && !room; i++)
-            if (transform.GetChild(i).name == name) room = transform.GetChild(i).GetComponent<GameMapScene>();
+        GameMapScene room = Room(name);
         if (!room)
         {
             room = new GameObject(name).AddComponent<GameMapScene>();
@@ -77,15 +75,16 @@ public class GameMap : MonoBehaviour
     /// <summary>Picks the room named as the active scene; with none, the current room is empty.</summary>
     public void UpdateCurrentScene()
     {
-        string active = SceneManager.GetActiveScene().name;
-        currentScene = null; currentSceneObj = null; currentScenePos = currentSceneSize = Vector2.zero;
+        currentScene = Room(SceneManager.GetActiveScene().name);
+        currentSceneObj = currentScene ? currentScene.gameObject : null;
+        currentScenePos = currentScene ? currentScene.Position : Vector2.zero;
+        currentSceneSize = currentScene ? currentScene.Size : Vector2.zero;
+    }
+    GameMapScene Room(string name)
+    {
         for (int i = 0; i < transform.childCount; i++)
-        {
-            GameMapScene room = transform.GetChild(i).GetComponent<GameMapScene>();
-            if (!room || room.name != active) continue;
-            currentScene = room; currentSceneObj = room.gameObject;
-            currentScenePos = room.Position; currentSceneSize = room.Size;
-        }
+            if (transform.GetChild(i).name == name) return transform.GetChild(i).GetComponent<GameMapScene>();
+        return null;
     }
     /// <summary>Projects the hero's position in the room linearly into the room's map rectangle.</summary>
     Vector2 GetMapPosition(Vector2 hero, GameMapScene room, GameObject roomObject, Vector2 origin, Vector2 size)
