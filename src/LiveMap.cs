@@ -770,7 +770,7 @@ namespace Brabeza.Silksong
         Harmony trailHooks;
         string trailPath;
         bool trailDirty, waitingForSlotPath;
-        string unavailablePath;
+        readonly HashSet<string> unavailablePaths = new HashSet<string>();
         float nextFlush;
         Vector2Int lastTrailPoint;
         static readonly FieldInfo saveDirectory = typeof(DesktopPlatform).GetField("saveDirPath", Private);
@@ -886,13 +886,13 @@ namespace Brabeza.Silksong
             runningMap.EndTrail();
             string path = SlotPath(__instance.profileID);
             if (path == null) return;
-            // A successful archive clears any earlier unusable path, so this slot can be saved
+            // A successful archive clears this slot's earlier unusable path, so it can be saved
             // again.
-            try { ArchiveOldTrail(path); runningMap.unavailablePath = null; }
+            try { ArchiveOldTrail(path); runningMap.unavailablePaths.Remove(path); }
             catch (Exception error)
             {
                 // A locked old trail must never share a file with the new run.
-                runningMap.unavailablePath = path;
+                runningMap.unavailablePaths.Add(path);
                 runningMap.Logger.LogWarning("Could not archive previous trail: " + error.Message);
             }
         }
@@ -914,7 +914,7 @@ namespace Brabeza.Silksong
             waitingForSlotPath = path == null;
             // A path whose archive failed is never opened or written during this run. The trail is
             // then kept in memory only.
-            trailPath = path == unavailablePath ? null : path;
+            trailPath = unavailablePaths.Contains(path) ? null : path;
             breakTrail = true;
             nextFlush = Time.unscaledTime + 8f;
             if (trailPath == null || !File.Exists(path)) return;

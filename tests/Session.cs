@@ -21,6 +21,7 @@ sealed class Session : IDisposable
     Host host;
     public Session()
     {
+        Saves = Path.Combine(Folder, "saves");
         Console.SetOut(Log);
         Start();
     }
@@ -31,7 +32,8 @@ sealed class Session : IDisposable
         game.Run("load 1", "room Room_A 0 0 4 3", "hero 20 15", "wait 0.5");
         return game;
     }
-    public string Saves { get { return Path.Combine(Folder, "saves"); } }
+    /// <summary>The game's save folder, from the next Start on.</summary>
+    public string Saves { get; set; }
     public string TrailFile { get { return Path.Combine(Saves, "BrabezaLiveMap", "slot-1.trail"); } }
     public string ConfigFile { get { return Path.Combine(Folder, "config", Guid + ".cfg"); } }
     /// <summary>Starts the game and the plug-in afresh, keeping the folders.</summary>

@@ -98,6 +98,22 @@ public class TrailTests
         }
     }
     [Fact]
+    public void ASlotWhoseArchiveFailedNeverLoadsItsOldTrailAgain()
+    {
+        using (Session game = new Session())
+        {
+            // In a save folder this deep, the slot's trail file keeps within the 4096-byte path
+            // limit, but the name that it is archived under does not.
+            while (game.TrailFile.Length < 4080) game.Saves = Path.Combine(game.Saves, new string('d', Math.Min(200, 4080 - game.TrailFile.Length - 1)));
+            game.Start();
+            game.Run("load 1", "room Room_A 0 0 4 3", "hero 20 15", "wait 0.5", "menu", "newgame 1", "newgame 2", "menu",
+                "load 1", "room Room_A 0 0 4 3", "wait 0.5");
+            Assert.Contains("Could not archive previous trail", game.Log.ToString());
+            Assert.Equal(0, Session.Tiles(game.Show(), "历史轨迹"));
+            Assert.True(File.Exists(game.TrailFile));
+        }
+    }
+    [Fact]
     public void QuittingSavesTheTrailUnhooksTheNewGameAndRemovesTheHud()
     {
         using (Session game = Session.Playing())
