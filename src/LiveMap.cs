@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.IO.Compression;
 using System.Linq;
 using System.Reflection;
 using BepInEx;
@@ -462,7 +463,7 @@ namespace Brabeza.Silksong
             text.alignment = TextAnchor.MiddleLeft;
             text.horizontalOverflow = HorizontalWrapMode.Overflow; return text;
         }
-        void ButtonAt(Transform parent, string name, float x, float y, float w, float h, System.Action action, out Text label)
+        void ButtonAt(Transform parent, string name, float x, float y, float w, float h, Action action, out Text label)
         {
             RawImage background = Picture(parent, name, Texture2D.whiteTexture, new Color(.17f, .19f, .23f));
             Place(background.rectTransform, x, y, w, h);
@@ -544,7 +545,7 @@ namespace Brabeza.Silksong
             if (!panelFont) panelFont = Resources.GetBuiltinResource(typeof(Font), "LegacyRuntime.ttf") as Font;
             // The canvas survives scene loads and uses sorting order 32000 so it draws above other
             // screen-space canvases.
-            GameObject root = new GameObject("Silksong Live Map HUD", typeof(RectTransform), typeof(Canvas), typeof(UnityEngine.UI.GraphicRaycaster));
+            GameObject root = new GameObject("Silksong Live Map HUD", typeof(RectTransform), typeof(Canvas), typeof(GraphicRaycaster));
             DontDestroyOnLoad(root);
             hudCanvas = root.GetComponent<Canvas>(); hudCanvas.renderMode = RenderMode.ScreenSpaceOverlay; hudCanvas.sortingOrder = 32000;
             panelSurface = Picture(root.transform, "地图", Texture2D.whiteTexture, PanelColor); mapPanel = panelSurface.rectTransform;
@@ -921,8 +922,8 @@ namespace Brabeza.Silksong
             try
             {
                 using (FileStream file = File.OpenRead(path))
-                using (System.IO.Compression.GZipStream gzip = new System.IO.Compression.GZipStream(file,
-                    System.IO.Compression.CompressionMode.Decompress))
+                using (GZipStream gzip = new GZipStream(file,
+                    CompressionMode.Decompress))
                 using (BinaryReader reader = new BinaryReader(gzip))
                 {
                     // Layout after gzip: int magic, int tile count (0 to 736), then count × (int
@@ -965,8 +966,8 @@ namespace Brabeza.Silksong
                 // The data is written to a temp file and then swapped in, so an interrupted write
                 // leaves the previous trail file intact.
                 using (FileStream file = File.Create(temp))
-                using (System.IO.Compression.GZipStream gzip = new System.IO.Compression.GZipStream(file,
-                    System.IO.Compression.CompressionMode.Compress))
+                using (GZipStream gzip = new GZipStream(file,
+                    CompressionMode.Compress))
                 using (BinaryWriter writer = new BinaryWriter(gzip))
                 {
                     writer.Write(TrailFormat);
