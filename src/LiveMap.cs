@@ -670,21 +670,20 @@ namespace Brabeza.Silksong
                 hintHeight = Mathf.Ceil(help.preferredHeight) + 6;
                 Place(help.rectTransform, 6, 0, width - 12, hintHeight);
             }
-            float hintAllowance = hintHeight;
             // The whole-world view keeps the atlas aspect ratio (about 0.715). The other views use
             // 0.65. Both are capped by a share of the screen height minus the hint strip and the
             // 24 px header.
             float mapHeight = Mathf.Min(width * (WholeWorld ? (float)atlas.height / atlas.width : .65f),
-                Screen.height * (navigation ? .7f : .82f) - hintAllowance - 24);
+                Screen.height * (navigation ? .7f : .82f) - hintHeight - 24);
             // The pointer is converted to top-left screen coordinates to match Place and
             // PanelPosition.
             Vector2 pointerPosition = Input.mousePosition; pointerPosition.y = Screen.height - pointerPosition.y;
-            Vector2 panelCorner = PanelPosition(new Vector2(width, mapHeight + hintAllowance + 24),
+            Vector2 panelCorner = PanelPosition(new Vector2(width, mapHeight + hintHeight + 24),
                 pointerPosition, Input.GetMouseButtonDown(0), Input.GetMouseButton(0), Input.GetMouseButtonUp(0));
             float panelX = panelCorner.x, panelY = panelCorner.y;
-            Place(mapPanel, panelX, panelY, width, mapHeight + 24 + hintAllowance);
+            Place(mapPanel, panelX, panelY, width, mapHeight + 24 + hintHeight);
             Place(headerStrip.rectTransform, 0, 0, width, 24);
-            Place(helpStrip.rectTransform, 0, mapHeight + 24, width, hintAllowance);
+            Place(helpStrip.rectTransform, 0, mapHeight + 24, width, hintHeight);
             // The opaque backing is dropped in overlay mode or below 100% opacity, so the
             // translucent map shows the game behind it.
             panelSurface.color = navigation || CurrentOpacity.Value < 100 ? Color.clear : PanelColor;
