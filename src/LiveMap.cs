@@ -57,7 +57,7 @@ namespace Brabeza.Silksong
         }
 
         ConfigEntry<bool> visible, showTrail, overview, overlay, hideCollected, showHistory;
-        ConfigEntry<KeyboardShortcut> mapKey, trailKey, scaleKey, overlayKey, settingsKey, historyKey;
+        ConfigEntry<KeyboardShortcut> mapKey, trailKey, overviewKey, overlayKey, settingsKey, historyKey;
         ConfigEntry<KeyboardShortcut> smallerKey, largerKey, lighterKey, darkerKey, zoomInKey, zoomOutKey, resetZoomKey;
         ConfigEntry<int> followZoom, worldZoom, overlayZoom, miniWidth, worldWidth, overlayWidth,
             overlayOpacity, miniOpacity, worldOpacity;
@@ -125,7 +125,7 @@ namespace Brabeza.Silksong
             overview = Config.Bind("Display", "WholeMap", false);
             mapKey = Config.Bind("Keys", "ToggleMap", new KeyboardShortcut(KeyCode.F6));
             trailKey = Config.Bind("Keys", "ToggleTrail", new KeyboardShortcut(KeyCode.F7));
-            scaleKey = Config.Bind("Keys", "ToggleOverview", new KeyboardShortcut(KeyCode.F8));
+            overviewKey = Config.Bind("Keys", "ToggleOverview", new KeyboardShortcut(KeyCode.F8));
             zoomInKey = Config.Bind("Keys", "ZoomIn", new KeyboardShortcut(KeyCode.Equals));
             zoomOutKey = Config.Bind("Keys", "ZoomOut", new KeyboardShortcut(KeyCode.Minus));
             resetZoomKey = Config.Bind("Keys", "ResetZoom", new KeyboardShortcut(KeyCode.Alpha0));
@@ -195,7 +195,7 @@ namespace Brabeza.Silksong
             if (Pressed(trailKey)) showTrail.Value = !showTrail.Value;
             // From the overlay, this key always leads to the whole-world view. Otherwise it
             // toggles between mini and whole world. The overlay always ends up off.
-            if (!positioning && Pressed(scaleKey)) { overview.Value = overlay.Value || !overview.Value; overlay.Value = false; }
+            if (!positioning && Pressed(overviewKey)) { overview.Value = overlay.Value || !overview.Value; overlay.Value = false; }
             GameManager gm = GameManager.UnsafeInstance;
             Scene scene = SceneManager.GetActiveScene();
             if (!gm || !gm.IsGameplayScene())
@@ -415,7 +415,7 @@ namespace Brabeza.Silksong
         }
         void BindDisplayHints()
         {
-            foreach (ConfigEntry<KeyboardShortcut> key in new[] { mapKey, trailKey, historyKey, scaleKey, settingsKey,
+            foreach (ConfigEntry<KeyboardShortcut> key in new[] { mapKey, trailKey, historyKey, overviewKey, settingsKey,
                 overlayKey, smallerKey, largerKey, lighterKey, darkerKey, zoomInKey, zoomOutKey, resetZoomKey })
                 key.SettingChanged += delegate { UpdateDisplayHints(); };
             UpdateDisplayHints();
@@ -428,7 +428,7 @@ namespace Brabeza.Silksong
             overlayHint = panels + "    " + KeyName(lighterKey) + " / " + KeyName(darkerKey) + " 不透明度    "
                 + KeyName(zoomOutKey) + " / " + KeyName(zoomInKey) + " 内容缩放    "
                 + KeyName(resetZoomKey) + " 还原倍率\n"
-                + KeyName(overlayKey) + " 返回    " + KeyName(scaleKey) + " 全图    "
+                + KeyName(overlayKey) + " 返回    " + KeyName(overviewKey) + " 全图    "
                 + KeyName(trailKey) + " 本次轨迹（金）    " + KeyName(historyKey) + " 历史轨迹（蓝）    "
                 + KeyName(settingsKey) + " 图层 / 移动    " + KeyName(mapKey) + " 隐藏";
         }
